@@ -197,6 +197,9 @@ namespace FenroVia
 
         private void OnNavigationCompleted(object? sender, CoreWebView2NavigationCompletedEventArgs e)
         {
+            // A navigation canceled in OnNavigationStarting completes as a failure; the current page stays.
+            if (!e.IsSuccess && e.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled)
+                return;
             if (!e.IsSuccess)
                 Logger.Warn($"Navigation failed · status={e.HttpStatusCode} err={e.WebErrorStatus} fallback={_usingFallback}");
 
