@@ -62,7 +62,7 @@ namespace FenroVia
                 s.AreDefaultContextMenusEnabled = false;
                 s.IsZoomControlEnabled = true;
                 s.IsWebMessageEnabled = false;
-                s.AreDevToolsEnabled = false;
+                s.AreDevToolsEnabled = DevToolsEnabled;
                 s.IsGeneralAutofillEnabled = false;
                 s.IsPasswordAutosaveEnabled = false;
 
