@@ -48,7 +48,7 @@ namespace FenroVia
         {
             try
             {
-                // Use %APPDATA%\VaryagMaps for the user data folder so the app works
+                // Use %APPDATA%\FenroVia for the user data folder so the app works
                 // on locked-down machines where the exe running directory is read-only.
                 var userDataDir = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
